@@ -1,0 +1,34 @@
+namespace Seed.Core;
+
+/// <summary>
+/// Discovered is the default value of an unset state field.
+/// </summary>
+public enum IntegrationConnectionState
+{
+    Discovered,
+    Connecting,
+    Live,
+    Degraded,
+    Disconnected
+}
+
+/// <summary>
+/// Equality compares Tags by reference, not content.
+/// </summary>
+public sealed record IntegrationApplication(
+    string ApplicationId,
+    string ApplicationName,
+    string Version,
+    string Manufacturer,
+    string BaseUrl,
+    IntegrationConnectionState State,
+    IReadOnlyCollection<string> Tags);
+
+public sealed record IntegrationAction(
+    string ActionId,
+    string Name,
+    string Description,
+    string Method,
+    string Endpoint,
+    IReadOnlyCollection<string> Permissions,
+    IReadOnlyDictionary<string, string> Metadata);
