@@ -123,8 +123,8 @@ internal sealed class SemillaRuntimeInspector : ISemillaRuntimeInspector
         // checked separately, after loading, so they reflect the disk at that later moment.
         return new SemillaStatusSnapshot(
             runtimeRoot,
-            seedDna?.Identity.InstanceName,
-            seedDna?.Identity.SeedId,
+            seedDna?.Identity?.InstanceName,
+            seedDna?.Identity?.SeedId,
             birthContext?.CompanyName,
             birthContext?.AdministratorName,
             Directory.Exists(runtimeRoot),

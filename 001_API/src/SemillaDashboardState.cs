@@ -1,31 +1,6 @@
 using System.Text.Json;
 using Microsoft.Extensions.Configuration;
 
-internal sealed record SemillaExecutionResult(
-    string Command,
-    int ExitCode,
-    string StdOut,
-    string StdErr,
-    DateTimeOffset StartedAtUtc,
-    DateTimeOffset CompletedAtUtc);
-
-internal sealed record SemillaAsyncChatAccepted(
-    string RequestId,
-    bool Accepted,
-    string Status,
-    string Message);
-
-internal sealed record SemillaAsyncChatResult(
-    string RequestId,
-    string Status,
-    string Content,
-    string Command,
-    int ExitCode,
-    string StdOut,
-    string StdErr,
-    DateTimeOffset CreatedAtUtc,
-    DateTimeOffset UpdatedAtUtc);
-
 internal sealed record SemillaStatusSnapshot(
     string RuntimeRoot,
     string SeedName,

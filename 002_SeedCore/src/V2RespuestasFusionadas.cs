@@ -1,18 +1,6 @@
 namespace Seed.Core;
 
 /// <summary>
-/// Discovered is the default value of an unset state field.
-/// </summary>
-public enum IntegrationConnectionState
-{
-    Discovered,
-    Connecting,
-    Live,
-    Degraded,
-    Disconnected
-}
-
-/// <summary>
 /// Equality compares Tags by reference, not content.
 /// </summary>
 public sealed record IntegrationApplication(

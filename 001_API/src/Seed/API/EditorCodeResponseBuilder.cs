@@ -1,5 +1,3 @@
-using Seed.Core.Editor;
-using Seed.Core.Projects;
 using System.Security.Claims;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.Extensions.Options;
