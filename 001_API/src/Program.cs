@@ -5,6 +5,7 @@ var options = builder.Configuration.GetSection("SemillaApi").Get<SemillaApiOptio
 options.RuntimeRoot = Path.GetFullPath(options.RuntimeRoot, builder.Environment.ContentRootPath);
 options.WorkspaceRoot = Path.GetFullPath(options.WorkspaceRoot, builder.Environment.ContentRootPath);
 options.TerminalBridge.WorkingDirectory = Path.GetFullPath(options.TerminalBridge.WorkingDirectory, builder.Environment.ContentRootPath);
+Directory.CreateDirectory(options.WorkspaceRoot);
 
 builder.WebHost.UseUrls(options.BaseUrl);
 builder.Services.AddSingleton(options);
@@ -45,6 +46,8 @@ app.MapPost("/api/commands/run", async (SemillaCommandRequest request, SemillaAp
     manifest.IsAllowedCommand(request.Command)
         ? Results.Ok(await bridge.ExecuteInteractiveAsync($"{request.Command!.Trim()} {request.Arguments}".Trim(), cancellationToken))
         : Results.BadRequest("Comando no permitido."));
+
+app.MapFilesystemEndpoints();
 
 app.Run();
 

@@ -168,7 +168,7 @@ internal static class EditorCodeResponseBuilder
     /// <summary>
     /// Languages without a known runner get a shell comment line instead of a command.
     /// </summary>
-    private static string RunCommandForExtension(string extension, string fileName)
+    public static string RunCommandForExtension(string extension, string fileName)
     {
         return extension switch
         {
