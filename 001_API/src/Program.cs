@@ -1,3 +1,7 @@
+using System.Security.Claims;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authentication.Cookies;
+
 var builder = WebApplication.CreateBuilder(args);
 
 var options = builder.Configuration.GetSection("SemillaApi").Get<SemillaApiOptions>() ?? new SemillaApiOptions();
@@ -16,6 +20,17 @@ builder.Services.AddSingleton<ISemillaTerminalBridge, SemillaTerminalBridge>();
 builder.Services.AddSingleton<SemillaAsyncChatQueue>();
 builder.Services.AddSingleton<ISemillaAsyncChatQueue>(services => services.GetRequiredService<SemillaAsyncChatQueue>());
 builder.Services.AddHostedService(services => services.GetRequiredService<SemillaAsyncChatQueue>());
+builder.Services.AddAuthorization();
+builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
+    .AddCookie(cookie =>
+    {
+        // An API answers 401 where a signed-in user is missing, not a redirect to a login page.
+        cookie.Events.OnRedirectToLogin = context =>
+        {
+            context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+            return Task.CompletedTask;
+        };
+    });
 
 var app = builder.Build();
 
@@ -47,7 +62,36 @@ app.MapPost("/api/commands/run", async (SemillaCommandRequest request, SemillaAp
         ? Results.Ok(await bridge.ExecuteInteractiveAsync($"{request.Command!.Trim()} {request.Arguments}".Trim(), cancellationToken))
         : Results.BadRequest("Comando no permitido."));
 
-app.MapFilesystemEndpoints();
+app.MapPost("/api/auth/login", async (LoginRequest request, SemillaApiOptions options, HttpContext context) =>
+{
+    if (string.IsNullOrWhiteSpace(request.Username) || string.IsNullOrEmpty(request.Password))
+    {
+        return Results.BadRequest("Usuario y contrasena son obligatorios.");
+    }
+
+    // users.json is the store that the Semilla shares with the ecosystem's apps.
+    var store = await SharedUserStore.LoadAsync(Path.Combine(options.RuntimeRoot, "users.json"), context.RequestAborted);
+    var username = SharedUserStore.NormalizeUsername(request.Username);
+    var user = store.Users.FirstOrDefault(candidate => candidate.IsActive && SharedUserStore.NormalizeUsername(candidate.Username) == username);
+    if (user is null || !SharedUserStore.VerifyPassword(request.Password, user.PasswordSalt, user.PasswordHash))
+    {
+        return Results.Unauthorized();
+    }
+
+    var identity = new ClaimsIdentity(
+        new[]
+        {
+            new Claim(ClaimTypes.NameIdentifier, user.UserId),
+            new Claim(ClaimTypes.Name, user.Username),
+            new Claim("DisplayName", user.DisplayName),
+            new Claim(ClaimTypes.Role, user.Role)
+        },
+        CookieAuthenticationDefaults.AuthenticationScheme);
+    await context.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, new ClaimsPrincipal(identity));
+    return Results.Ok(new LoginResponse(user.UserId, user.Username, user.DisplayName, user.Role));
+});
+
+app.MapFilesystemEndpoints().RequireAuthorization();
 
 app.Run();
 

@@ -19,9 +19,9 @@ public sealed class FilesystemRoutesTests : IDisposable
         return path;
     }
 
-    private async Task<JsonElement> RunAsync(HttpClient client, string path)
+    private async Task<JsonElement> RunAsync(string path)
     {
-        var response = await client.PostAsJsonAsync("/api/files/run", new { path });
+        var response = await (await factory.SignedInClientAsync()).PostAsJsonAsync("/api/files/run", new { path });
         return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 
@@ -31,7 +31,7 @@ public sealed class FilesystemRoutesTests : IDisposable
         WriteFile("demo/hola.py", "print('hola')");
         WriteFile("demo/sub/otro.txt", "x");
 
-        var tree = await factory.CreateClient().GetFromJsonAsync<JsonElement>("/api/files/tree?path=demo");
+        var tree = await (await factory.SignedInClientAsync()).GetFromJsonAsync<JsonElement>("/api/files/tree?path=demo");
         var entries = tree.GetProperty("entries").EnumerateArray().ToArray();
 
         Assert.Equal(2, entries.Length);
@@ -46,7 +46,7 @@ public sealed class FilesystemRoutesTests : IDisposable
     {
         File.WriteAllText(Path.Combine(factory.WorkspaceRoot, "nota.txt"), "ñandú", new System.Text.UTF8Encoding(true));
 
-        var content = await factory.CreateClient().GetFromJsonAsync<JsonElement>("/api/files/content?path=nota.txt");
+        var content = await (await factory.SignedInClientAsync()).GetFromJsonAsync<JsonElement>("/api/files/content?path=nota.txt");
 
         Assert.Equal("ñandú", content.GetProperty("content").GetString());
     }
@@ -54,7 +54,7 @@ public sealed class FilesystemRoutesTests : IDisposable
     [Fact]
     public async Task WriteCreatesMissingFolders()
     {
-        var response = await factory.CreateClient().PutAsJsonAsync("/api/files/content", new { path = "nuevo/dir/a.txt", content = "ñ" });
+        var response = await (await factory.SignedInClientAsync()).PutAsJsonAsync("/api/files/content", new { path = "nuevo/dir/a.txt", content = "ñ" });
         var written = await response.Content.ReadFromJsonAsync<JsonElement>();
 
         Assert.Equal(2, written.GetProperty("sizeBytes").GetInt64());
@@ -64,7 +64,7 @@ public sealed class FilesystemRoutesTests : IDisposable
     [Fact]
     public async Task PathsOutsideTheRootAreRefusedAndMissingOnesNotFound()
     {
-        var client = factory.CreateClient();
+        var client = await factory.SignedInClientAsync();
 
         Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/api/files/tree?path=../runtime")).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/api/files/content?path=../runtime/users.json")).StatusCode);
@@ -80,7 +80,7 @@ public sealed class FilesystemRoutesTests : IDisposable
     {
         File.WriteAllBytes(Path.Combine(factory.WorkspaceRoot, "imagen.png"), new byte[] { 0x89, 0x50, 0x00, 0x01 });
 
-        var response = await factory.CreateClient().GetAsync("/api/files/content?path=imagen.png");
+        var response = await (await factory.SignedInClientAsync()).GetAsync("/api/files/content?path=imagen.png");
 
         Assert.Equal(HttpStatusCode.UnsupportedMediaType, response.StatusCode);
     }
@@ -90,7 +90,7 @@ public sealed class FilesystemRoutesTests : IDisposable
     {
         var content = new string('x', FileEditingLimits.MaxFileSizeBytes + 1);
 
-        var response = await factory.CreateClient().PutAsJsonAsync("/api/files/content", new { path = "grande.txt", content });
+        var response = await (await factory.SignedInClientAsync()).PutAsJsonAsync("/api/files/content", new { path = "grande.txt", content });
 
         Assert.Equal(HttpStatusCode.RequestEntityTooLarge, response.StatusCode);
         Assert.False(File.Exists(Path.Combine(factory.WorkspaceRoot, "grande.txt")));
@@ -101,7 +101,7 @@ public sealed class FilesystemRoutesTests : IDisposable
     {
         WriteFile("scripts/hola.py", "import os\nprint(os.getcwd())\n");
 
-        var result = await RunAsync(factory.CreateClient(), "scripts/hola.py");
+        var result = await RunAsync("scripts/hola.py");
 
         Assert.True(result.GetProperty("isSuccess").GetBoolean());
         Assert.Equal("python3 scripts/hola.py", result.GetProperty("command").GetString());
@@ -114,7 +114,7 @@ public sealed class FilesystemRoutesTests : IDisposable
     {
         WriteFile("falla.sh", "echo malo >&2\nexit 3\n");
 
-        var result = await RunAsync(factory.CreateClient(), "falla.sh");
+        var result = await RunAsync("falla.sh");
 
         Assert.False(result.GetProperty("isSuccess").GetBoolean());
         Assert.Equal(3, result.GetProperty("exitCode").GetInt32());
@@ -126,7 +126,7 @@ public sealed class FilesystemRoutesTests : IDisposable
     {
         WriteFile("notas.txt", "hola");
 
-        var result = await RunAsync(factory.CreateClient(), "notas.txt");
+        var result = await RunAsync("notas.txt");
 
         Assert.False(result.GetProperty("isSuccess").GetBoolean());
         Assert.Equal("# revisa manualmente como correr notas.txt", result.GetProperty("command").GetString());
@@ -137,7 +137,7 @@ public sealed class FilesystemRoutesTests : IDisposable
     {
         WriteFile("lento.sh", "sleep 60\n");
 
-        var result = await RunAsync(factory.CreateClient(), "lento.sh");
+        var result = await RunAsync("lento.sh");
 
         Assert.True(result.GetProperty("timedOut").GetBoolean());
         Assert.False(result.GetProperty("isSuccess").GetBoolean());

@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 
@@ -25,6 +26,17 @@ internal sealed class SemillaApiFactory : WebApplicationFactory<Program>
     public string RuntimeRoot => Path.Combine(root, "runtime");
 
     public string WorkspaceRoot => Path.Combine(root, "workspace");
+
+    /// <summary>
+    /// A client signed in as the sample user of stubs/runtime/users.json.
+    /// </summary>
+    public async Task<HttpClient> SignedInClientAsync()
+    {
+        var client = CreateClient();
+        var response = await client.PostAsJsonAsync("/api/auth/login", new { username = "ana", password = "semilla-demo" });
+        response.EnsureSuccessStatusCode();
+        return client;
+    }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
