@@ -92,6 +92,7 @@ app.MapPost("/api/auth/login", async (LoginRequest request, SemillaApiOptions op
 });
 
 app.MapFilesystemEndpoints().RequireAuthorization();
+app.MapEditorChatEndpoints().RequireAuthorization();
 
 app.Run();
 

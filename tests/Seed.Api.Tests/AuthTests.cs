@@ -62,6 +62,7 @@ public sealed class AuthTests : IDisposable
     [Theory]
     [InlineData("GET", "/api/files/tree")]
     [InlineData("POST", "/api/files/run")]
+    [InlineData("POST", "/api/editor/chat")]
     public async Task ProtectedRoutesWithoutTheCookieAreUnauthorized(string method, string route)
     {
         var request = new HttpRequestMessage(new HttpMethod(method), route) { Content = JsonContent.Create(new { path = "a.py", message = "hola" }) };
