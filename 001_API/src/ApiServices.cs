@@ -253,10 +253,19 @@ internal sealed class SemillaAsyncChatQueue : BackgroundService, ISemillaAsyncCh
                 };
 
                 // The flag set by EnqueueExternalAsync picks the external chat path, while
-                // EnqueueAsync uses the local one.
-                var result = item.UseExternalFallback
-                    ? await _bridge.ExecuteExternalChatAsync(item.Message, stoppingToken)
-                    : await _bridge.ExecuteChatAsync(item.Message, stoppingToken);
+                // EnqueueAsync uses the local one. A bridge that throws fails this request alone,
+                // and the loop goes on with the next one.
+                SemillaExecutionResult result;
+                try
+                {
+                    result = item.UseExternalFallback
+                        ? await _bridge.ExecuteExternalChatAsync(item.Message, stoppingToken)
+                        : await _bridge.ExecuteChatAsync(item.Message, stoppingToken);
+                }
+                catch (Exception exception)
+                {
+                    result = new SemillaExecutionResult(false, "failed", exception.Message, null, null, TimeSpan.Zero);
+                }
                 // The avatar cues use the response text when there is one and fall back to the
                 // result message otherwise.
                 var status = result.IsSuccess ? "completed" : "failed";

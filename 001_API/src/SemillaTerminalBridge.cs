@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 
 /// <summary>
 /// Runs the configured console program once per call and reduces its console output to the answer
@@ -55,6 +56,8 @@ internal sealed class SemillaTerminalBridge : ISemillaTerminalBridge
             };
 
             process.Start();
+            // Cancelling kills the program with its children, however the waits below end.
+            using var cancellation = cancellationToken.Register(() => { try { process.Kill(entireProcessTree: true); } catch { } });
             // The timeout delay shares the caller's token, so cancelling ends the wait early; the
             // awaits below then throw and the catch reports "failed".
             var timeoutTask = Task.Delay(TimeSpan.FromSeconds(options.TerminalBridge.ExecutionTimeoutSeconds), cancellationToken);
@@ -120,6 +123,7 @@ internal sealed class SemillaTerminalBridge : ISemillaTerminalBridge
             };
 
             process.Start();
+            using var cancellation = cancellationToken.Register(() => { try { process.Kill(entireProcessTree: true); } catch { } });
             await process.StandardInput.WriteLineAsync(commandLine);
             if (autoDeclineExternalSearch)
             {
@@ -161,12 +165,12 @@ internal sealed class SemillaTerminalBridge : ISemillaTerminalBridge
     }
 
     /// <summary>
-    /// Escapes backslashes before quotes, so a quote's escaping backslash is not doubled again; a
-    /// question `say "hi"` becomes `"say \"hi\""`.
+    /// Doubles only the backslashes before a quote or at the end, the ones the argument parser reads
+    /// as escapes, then escapes the quotes; a question `say "hi"` becomes `"say \"hi\""`.
     /// </summary>
     private static string BuildApiChatArguments(string baseArguments, string question, bool useExternalFallback)
     {
-        var quotedQuestion = "\"" + question.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+        var quotedQuestion = "\"" + Regex.Replace(question, @"(\\*)(?=""|\z)", "$1$1").Replace("\"", "\\\"") + "\"";
         // An empty or whitespace base argument string adds no leading space before the subcommand.
         var prefix = string.IsNullOrWhiteSpace(baseArguments) ? string.Empty : baseArguments + " ";
         var command = useExternalFallback ? "ask-api-external" : "ask-api";

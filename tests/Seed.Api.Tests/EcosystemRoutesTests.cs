@@ -1,6 +1,9 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Seed.Api.Tests;
 
@@ -78,19 +81,42 @@ public sealed class EcosystemRoutesTests : IDisposable
 
         var accepted = await client.PostAsJsonAsync(route, new { message = "hola" });
         var receipt = await accepted.Content.ReadFromJsonAsync<JsonElement>();
-        var requestId = receipt.GetProperty("requestId").GetString();
-        var result = receipt;
-        for (var attempt = 0; attempt < 100 && result.GetProperty("status").GetString() is "received" or "running"; attempt++)
-        {
-            await Task.Delay(100);
-            result = await client.GetFromJsonAsync<JsonElement>($"/api/chat/requests/{requestId}");
-        }
+        var result = await WaitForResultAsync(client, receipt);
 
         Assert.Equal(HttpStatusCode.Accepted, accepted.StatusCode);
         Assert.Equal("received", receipt.GetProperty("status").GetString());
         Assert.Equal("completed", result.GetProperty("status").GetString());
         Assert.Equal("Sobre \"hola\" la memoria local no tiene mas datos registrados.", result.GetProperty("response").GetString());
         Assert.Contains(marker, result.GetProperty("rawOutput").GetString());
+    }
+
+    [Fact]
+    public async Task AsyncRequestFailsWhenTheBridgeThrowsAndTheQueueGoesOn()
+    {
+        var client = factory.WithWebHostBuilder(builder => builder.ConfigureTestServices(services =>
+            services.AddSingleton<ISemillaTerminalBridge, ThrowingBridge>())).CreateClient();
+
+        var first = await client.PostAsJsonAsync("/api/chat/requests", new { message = "hola" });
+        var second = await client.PostAsJsonAsync("/api/chat/requests", new { message = "hola" });
+
+        Assert.Equal("failed", (await WaitForResultAsync(client, await first.Content.ReadFromJsonAsync<JsonElement>())).GetProperty("status").GetString());
+        Assert.Equal("failed", (await WaitForResultAsync(client, await second.Content.ReadFromJsonAsync<JsonElement>())).GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public async Task CancelledCallStopsTheTerminalProgram()
+    {
+        var marker = Path.Combine(factory.WorkspaceRoot, "still-running");
+        var bridge = factory.WithWebHostBuilder(builder => builder.UseSetting("SemillaApi:TerminalBridge:Arguments", $"-c \"sleep 2; touch {marker}\""))
+            .Services.GetRequiredService<ISemillaTerminalBridge>();
+
+        var chat = await bridge.ExecuteChatAsync("hola", new CancellationToken(canceled: true));
+        var command = await bridge.ExecuteInteractiveAsync("status", new CancellationToken(canceled: true));
+        await Task.Delay(3000);
+
+        Assert.False(chat.IsSuccess);
+        Assert.False(command.IsSuccess);
+        Assert.False(File.Exists(marker));
     }
 
     [Fact]
@@ -117,5 +143,26 @@ public sealed class EcosystemRoutesTests : IDisposable
         var response = await factory.CreateClient().PostAsJsonAsync("/api/commands/run", new { command = "rm", arguments = "-rf /" });
 
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+    }
+
+    private static async Task<JsonElement> WaitForResultAsync(HttpClient client, JsonElement receipt)
+    {
+        var result = receipt;
+        for (var attempt = 0; attempt < 100 && result.GetProperty("status").GetString() is "received" or "running"; attempt++)
+        {
+            await Task.Delay(100);
+            result = await client.GetFromJsonAsync<JsonElement>($"/api/chat/requests/{receipt.GetProperty("requestId").GetString()}");
+        }
+
+        return result;
+    }
+
+    private sealed class ThrowingBridge : ISemillaTerminalBridge
+    {
+        public Task<SemillaExecutionResult> ExecuteChatAsync(string question, CancellationToken cancellationToken) => throw new IOException("El programa no responde.");
+
+        public Task<SemillaExecutionResult> ExecuteExternalChatAsync(string question, CancellationToken cancellationToken) => throw new IOException("El programa no responde.");
+
+        public Task<SemillaExecutionResult> ExecuteInteractiveAsync(string commandLine, CancellationToken cancellationToken) => throw new IOException("El programa no responde.");
     }
 }

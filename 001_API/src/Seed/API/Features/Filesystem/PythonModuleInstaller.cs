@@ -119,10 +119,11 @@ internal static class PythonModuleInstaller
 
             using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             timeoutCts.CancelAfter(TimeSpan.FromSeconds(CheckTimeoutSeconds));
+            using var kill = timeoutCts.Token.Register(() => { try { process.Kill(entireProcessTree: true); } catch { } });
             await process.WaitForExitAsync(timeoutCts.Token);
             return process.ExitCode == 0;
         }
-        catch
+        catch when (!cancellationToken.IsCancellationRequested)
         {
             return false;
         }
@@ -177,10 +178,11 @@ internal static class PythonModuleInstaller
 
             using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             timeoutCts.CancelAfter(TimeSpan.FromSeconds(InstallTimeoutSeconds));
+            using var kill = timeoutCts.Token.Register(() => { try { process.Kill(entireProcessTree: true); } catch { } });
             await process.WaitForExitAsync(timeoutCts.Token);
             return process.ExitCode == 0;
         }
-        catch
+        catch when (!cancellationToken.IsCancellationRequested)
         {
             return false;
         }
