@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Authentication.Cookies;
 var builder = WebApplication.CreateBuilder(args);
 
 var options = builder.Configuration.GetSection("SemillaApi").Get<SemillaApiOptions>() ?? new SemillaApiOptions();
-// Relative folders in the settings are taken from the content root, the 001_API folder.
+// Relative folders in the settings are taken from the content root, the Seed.Api folder.
 options.RuntimeRoot = Path.GetFullPath(options.RuntimeRoot, builder.Environment.ContentRootPath);
 options.WorkspaceRoot = Path.GetFullPath(options.WorkspaceRoot, builder.Environment.ContentRootPath);
 options.TerminalBridge.WorkingDirectory = Path.GetFullPath(options.TerminalBridge.WorkingDirectory, builder.Environment.ContentRootPath);
