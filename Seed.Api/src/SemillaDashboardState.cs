@@ -1,6 +1,3 @@
-using System.Text.Json;
-using Microsoft.Extensions.Configuration;
-
 internal sealed record SemillaStatusSnapshot(
     string RuntimeRoot,
     string SeedName,

@@ -1,7 +1,4 @@
-using System.Security.Claims;
-using Microsoft.AspNetCore.Authentication.Cookies;
-using Microsoft.Extensions.Options;
-using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace Seed.Api;
 
@@ -11,21 +8,21 @@ internal static class EditorCodeResponseBuilder
     /// Lazy match stops at the first closing fence, so each block is matched separately; the
     /// language tag may be empty.
     /// </summary>
-    private static readonly System.Text.RegularExpressions.Regex CodeBlockRegex =
-        new("```(?<lang>[a-zA-Z0-9_+-]*)\\s*\\r?\\n?(?<code>.*?)```", System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.Singleline);
+    private static readonly Regex CodeBlockRegex =
+        new("```(?<lang>[a-zA-Z0-9_+-]*)\\s*\\r?\\n?(?<code>.*?)```", RegexOptions.Compiled | RegexOptions.Singleline);
 
-    private static readonly System.Text.RegularExpressions.Regex CreationVerbPrefixRegex =
-        new("^\\s*(python\\s+)?\\b(crea|creame|hazme|programa|programame|desarrolla|desarrollame|construye|construyeme|dame|genera|escribe|escr[ií]beme)\\b\\s*(?:un|una|el|la|los|las)?\\b\\s*", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled);
+    private static readonly Regex CreationVerbPrefixRegex =
+        new("^\\s*(python\\s+)?\\b(crea|creame|hazme|programa|programame|desarrolla|desarrollame|construye|construyeme|dame|genera|escribe|escr[ií]beme)\\b\\s*(?:un|una|el|la|los|las)?\\b\\s*", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
-    private static readonly System.Text.RegularExpressions.Regex ModificationVerbRegex =
-        new("\\b(corrige|corrigel[ao]|arregla|arregl[ae]l[ao]|soluciona|solucional[ao]|repara|reparal[ao]|agrega|agregal[eo]|a[ñn]ade|a[ñn]adel[eo]|cambia|cambial[eo]|modifica|modifical[eo]|mejora|mejoral[eo]|actualiza|actualizal[eo]|quita|quital[eo]|elimina|eliminal[eo])\\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled);
+    private static readonly Regex ModificationVerbRegex =
+        new("\\b(corrige|corrigel[ao]|arregla|arregl[ae]l[ao]|soluciona|solucional[ao]|repara|reparal[ao]|agrega|agregal[eo]|a[ñn]ade|a[ñn]adel[eo]|cambia|cambial[eo]|modifica|modifical[eo]|mejora|mejoral[eo]|actualiza|actualizal[eo]|quita|quital[eo]|elimina|eliminal[eo])\\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>
     /// Singleline lets ".*?" cross lines, so the first fenced block after "Archivo abierto:" is
     /// skipped and everything after "Pregunta:" to the end is captured.
     /// </summary>
-    private static readonly System.Text.RegularExpressions.Regex ComposedContextRegex =
-        new("^Archivo abierto:.*?```.*?```\\s*\\r?\\n\\r?\\nPregunta:\\s*(?<question>.*)$", System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.Singleline);
+    private static readonly Regex ComposedContextRegex =
+        new("^Archivo abierto:.*?```.*?```\\s*\\r?\\n\\r?\\nPregunta:\\s*(?<question>.*)$", RegexOptions.Compiled | RegexOptions.Singleline);
 
     private static readonly string[] ExcludedDirectoryNames = { ".git", "node_modules", "venv", ".venv", "__pycache__", "bin", "obj", ".idea", ".vs" };
 
@@ -43,7 +40,7 @@ internal static class EditorCodeResponseBuilder
     /// </summary>
     public static string ExtractUserQuestion(string message)
     {
-        System.Text.RegularExpressions.Match match = ComposedContextRegex.Match(message);
+        Match match = ComposedContextRegex.Match(message);
         return match.Success ? match.Groups["question"].Value.Trim() : message;
     }
 
@@ -120,7 +117,7 @@ internal static class EditorCodeResponseBuilder
 
     public static bool TryExtractPrimaryCodeBlock(string response, out string language, out string code)
     {
-        System.Text.RegularExpressions.Match match = CodeBlockRegex.Match(response);
+        Match match = CodeBlockRegex.Match(response);
         // A fence with only whitespace inside counts as no code, so callers never get an empty
         // file body.
         if (!match.Success || string.IsNullOrWhiteSpace(match.Groups["code"].Value))
