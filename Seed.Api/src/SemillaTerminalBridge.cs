@@ -200,13 +200,13 @@ internal sealed class SemillaTerminalBridge : ISemillaTerminalBridge
                 ? rawLine["semilla>".Length..]
                 : rawLine;
 
-            var trimmedStart = line.Trim();
+            var trimmed = line.Trim();
             // Fence lines toggle code-block mode and are kept, so code keeps its indentation and
             // blank lines instead of being trimmed or filtered.
-            if (trimmedStart.StartsWith("```", StringComparison.Ordinal))
+            if (trimmed.StartsWith("```", StringComparison.Ordinal))
             {
                 insideCodeBlock = !insideCodeBlock;
-                lines.Add(trimmedStart);
+                lines.Add(trimmed);
                 continue;
             }
 
@@ -216,7 +216,6 @@ internal sealed class SemillaTerminalBridge : ISemillaTerminalBridge
                 continue;
             }
 
-            var trimmed = line.Trim();
             if (string.IsNullOrWhiteSpace(trimmed) || IsTerminalNoiseLine(trimmed))
             {
                 continue;

@@ -60,8 +60,7 @@ internal static class PythonModuleInstaller
                 continue;
             }
 
-            var alreadyImportable = await IsImportableAsync(moduleName, cancellationToken);
-            if (alreadyImportable)
+            if (await IsImportableAsync(moduleName, cancellationToken))
             {
                 continue;
             }
@@ -70,8 +69,7 @@ internal static class PythonModuleInstaller
                 ? overridePackage
                 : moduleName;
 
-            var ok = await TryPipInstallAsync(packageName, cancellationToken);
-            if (ok)
+            if (await TryPipInstallAsync(packageName, cancellationToken))
             {
                 installed.Add(moduleName);
             }
@@ -132,15 +130,13 @@ internal static class PythonModuleInstaller
     private static async Task<bool> TryPipInstallAsync(string packageName, CancellationToken cancellationToken)
     {
         // 1) intento normal --user
-        var firstAttempt = await RunPipInstallAsync(packageName, useBreakSystemPackages: false, cancellationToken);
-        if (firstAttempt)
+        if (await RunPipInstallAsync(packageName, useBreakSystemPackages: false, cancellationToken))
         {
             return true;
         }
 
         // 2) reintento con --break-system-packages (necesario en entornos PEP 668 de Debian/Ubuntu)
-        var secondAttempt = await RunPipInstallAsync(packageName, useBreakSystemPackages: true, cancellationToken);
-        return secondAttempt;
+        return await RunPipInstallAsync(packageName, useBreakSystemPackages: true, cancellationToken);
     }
 
     private static async Task<bool> RunPipInstallAsync(
